@@ -41,6 +41,7 @@ namespace ErrorTester
                                 System.Console.WriteLine(sqlErr.Message);
                                 System.Console.WriteLine();
                             }
+                            ParseErrorWithRegex(sqlex);
                         }
                         catch (Exception ex)
                         { 
@@ -61,23 +62,21 @@ namespace ErrorTester
             // than a message id, so only those are parsed here.
             if (sqlex.Number == 50000) {
                 System.Console.WriteLine(sqlex.Message);
-                // Throws ArgumentOutOfRangeException if the message is shorter than 9 characters.
-                System.Console.WriteLine(sqlex.Message.Substring(6,3));
 
                 // Expects "Error N, Level N, State N, Procedure name, Line N, Message: text"; the
-                // procedure group is \w+ only, so a dotted or schema-qualified name fails to
-                // match.
-                Regex r = new Regex("Error\\s(?<e>\\d+),\\sLevel\\s(?<l>\\d+),\\sState\\s(?<s>\\d+),\\sProcedure\\s(?<p>\\w+),\\sLine\\s(?<ln>\\d+),\\sMessage:\\s(?<m>.+)");
+                // procedure name may be schema-qualified, as SQL Server 2017 and later write it.
+                Regex r = new Regex("Error\\s(?<e>\\d+),\\sLevel\\s(?<l>\\d+),\\sState\\s(?<s>\\d+),\\sProcedure\\s(?<p>[\\w.]+),\\sLine\\s(?<ln>\\d+),\\sMessage:\\s(?<m>.+)");
                 Match m = r.Match(sqlex.Message);
                 if(m.Success)
                 {
-                    // The values are extracted but not used or printed.
                     string err = m.Result("${e}");
                     string level = m.Result("${l}");
                     string state = m.Result("${s}");
                     string procedureName = m.Result("${p}");
                     string lineNumber = m.Result("${ln}");
                     string message = m.Result("${m}");
+                    System.Console.WriteLine("Wrapped error: {0} Severity: {1} State: {2} Proc: {3} Line: {4}", err, level, state, procedureName, lineNumber);
+                    System.Console.WriteLine(message);
                 }
                 else
                 {
