@@ -21,7 +21,7 @@ namespace ErrorTester
                             cn.Open();
                             // For a stored procedure that returns no rows this is -1 unless it
                             // changes rows without SET NOCOUNT ON.
-                            int i = cmd.ExecuteNonQuery();
+                            cmd.ExecuteNonQuery();
                         }
                         catch (SqlException sqlex)
                         {
